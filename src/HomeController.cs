@@ -188,7 +188,7 @@ namespace CBMain.Controllers
             try
             {
                 string[] scopes = new string[] { "https://graph.microsoft.com/.default" };
-                var authority = "https://login.microsoftonline.com/" + tID;
+                var authority = _configuration["AzureAd:Instance"] + tID;
                 IConfidentialClientApplication confidentialClientApplication = ConfidentialClientApplicationBuilder.Create(_configuration["AzureAd:ClientId"])
                 .WithAuthority(new Uri(authority), true)
                 .WithRedirectUri("https://localhost:7270")
@@ -213,7 +213,7 @@ namespace CBMain.Controllers
         public async Task<bool> CreateGraphService(AuthTenant authTenant)
         {
             CustomTokenCredential customTokenCredential = new CustomTokenCredential(authTenant.AccessCode);
-            GraphServiceClient _graphServiceClient = new GraphServiceClient(customTokenCredential);
+            GraphServiceClient _graphServiceClient = new GraphServiceClient(customTokenCredential, null, _configuration["Graph:BaseUrl"]);
             var result = await _graphServiceClient.Users.GetAsync((config) =>
             {
                 config.QueryParameters.Top = 100;

@@ -1,0 +1,7 @@
+namespace CBMain.Models
+{
+    public class ErrorViewModel
+    {
+        public string RequestId { get; set; }
+    }
+}
