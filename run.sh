@@ -6,7 +6,6 @@
 set -e
 cd "$(dirname "$0")"
 bash setup.sh
-dotnet build tests
 dotnet build stubs
 
 mkdir -p .run
@@ -22,7 +21,7 @@ for i in $(seq 60); do curl -sf --cacert .run/stub.crt https://127.0.0.1:5443/v1
 
 export SSL_CERT_FILE=$PWD/.run/ca-bundle.crt AzureAd__Instance=https://127.0.0.1:5443/ Graph__BaseUrl=https://127.0.0.1:5443/v1.0
 case "$1" in
-    test) dotnet test tests --no-build ;;
-    start) dotnet run --project src --no-build --urls http://127.0.0.1:5080 ;;
+    test) dotnet test tests ;;
+    start) dotnet run --project src --urls http://127.0.0.1:5080 ;;
     *) echo "usage: bash run.sh test|start" >&2; exit 2 ;;
 esac

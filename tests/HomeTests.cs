@@ -46,9 +46,11 @@ namespace CBMain.Tests
 
         private string Master => _configuration["DB:RemoteRootDatabase"];
 
+        private static int NewId() => Random.Shared.Next(1_000_000, int.MaxValue);
+
         private int NewAccount(int redirectFlag)
         {
-            int id = Random.Shared.Next(1_000_000, int.MaxValue);
+            int id = NewId();
             Query(Master, "INSERT INTO useraccountos (id, redirectflag, authenticated) VALUES (@id, @flag, 0);", ("@id", id), ("@flag", redirectFlag));
             return id;
         }
@@ -86,7 +88,7 @@ namespace CBMain.Tests
         [Fact]
         public async Task OnboardRefusesAnUnknownAccountAndOneWhoseRedirectFlagIsOff()
         {
-            int unknown = Random.Shared.Next(1_000_000, int.MaxValue);
+            int unknown = NewId();
             int closed = NewAccount(0);
             foreach (int id in new[] { unknown, closed })
             {
@@ -130,7 +132,7 @@ namespace CBMain.Tests
         [Fact]
         public async Task EachStepIsWrittenToTheLog()
         {
-            int id = Random.Shared.Next(1_000_000, int.MaxValue);
+            int id = NewId();
             await _client.GetAsync($"/Home/Onboard/{id}");
             Assert.Contains($" 2CBMain 1: id: {id}", File.ReadAllText(HomeController.logFile));
         }
