@@ -104,6 +104,7 @@ namespace CBMain.Controllers
                 }
                 
                 WriteLog("authorizationRequest: "+ authorizationRequest);
+                TempData["state"] = requestData; // ProcessCode takes only the state that this browser's onboarding sent
                 return Redirect(authorizationRequest);
             }
             else
@@ -161,9 +162,20 @@ namespace CBMain.Controllers
             }
 
 
+            if (TempData["state"] as string != state)
+            {
+                var errorViewModel = new ErrorViewModel { RequestId = "Error: Invalid Token" };
+                return RedirectToAction("Error", "Home", errorViewModel);
+            }
+
             WriteLog("CBMain 17:");
             TID = tenant;
             await GetAccessToken(tenant);
+            if (AC == string.Empty)
+            {
+                var errorViewModel = new ErrorViewModel { RequestId = "Error: Failed to get and store the access token" };
+                return RedirectToAction("Error", "Home", errorViewModel);
+            }
 
             // Update the database DB details
             AuthTenant tenantInfo = new AuthTenant
@@ -202,7 +214,10 @@ namespace CBMain.Controllers
                 string txtAccessToken = result.AccessToken;
                 AC = txtAccessToken;
 
-                InsertRowInUserBDetails(_configuration["DB:RemoteServer"], dbName, rootID);
+                if (!InsertRowInUserBDetails(_configuration["DB:RemoteServer"], dbName, rootID))
+                {
+                    AC = string.Empty; // not stored: ProcessCode stops as when no token is got
+                }
             }
             catch (Exception ex) { 
             
@@ -220,10 +235,17 @@ namespace CBMain.Controllers
                 config.QueryParameters.Select = new[] { "id", "displayName", "mail", "usertype", "userPrincipalName", "accountEnabled" };
             });
 
+            List<User> users = new List<User>(result.Value);
+            while (result.OdataNextLink != null)
+            {
+                result = await _graphServiceClient.Users.WithUrl(result.OdataNextLink).GetAsync();
+                users.AddRange(result.Value);
+            }
+
             List<UserDetails> UserList = new List<UserDetails>();
 
 
-            foreach (var user in result.Value)
+            foreach (var user in users)
             {
                 int type = 0;
                 try

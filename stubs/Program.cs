@@ -1,6 +1,6 @@
 // Stand-in for the identity platform's token endpoint (client credentials) and for Microsoft Graph
 // (users and their mailboxSettings), for running the back end on this machine only; not the real services.
-// Its users come from the file named on the command line (default stubs/users.json).
+// Its users come from the file named on the command line (default stubs/users.json), at most Graph:PageSize a page.
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -24,7 +24,14 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpRequest request) =>
 app.MapGet("/v1.0/users", (HttpRequest request) =>
 {
     int top = int.TryParse(request.Query["$top"], out int n) ? n : 100;
-    return Results.Json(new { value = users.Take(top).Select(u => new { u.Id, u.DisplayName, u.Mail, u.UserType, u.UserPrincipalName, u.AccountEnabled }) });
+    int skip = int.TryParse(request.Query["$skiptoken"], out int s) ? s : 0;
+    int size = Math.Min(top, app.Configuration.GetValue("Graph:PageSize", 100));
+    string next = skip + size < users.Count ? $"{request.Scheme}://{request.Host}{request.Path}?$top={top}&$skiptoken={skip + size}" : null;
+    return Results.Json(new Dictionary<string, object>
+    {
+        ["value"] = users.Skip(skip).Take(size).Select(u => new { u.Id, u.DisplayName, u.Mail, u.UserType, u.UserPrincipalName, u.AccountEnabled }),
+        ["@odata.nextLink"] = next
+    });
 });
 
 app.MapGet("/v1.0/users/{id}/mailboxSettings", (string id) =>

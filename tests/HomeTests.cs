@@ -15,11 +15,13 @@ namespace CBMain.Tests
         private const string InvalidToken = "/Home/Error?RequestId=Error%3A%20Invalid%20Token";
         private static readonly string[] TenantTables = { "userbackupcalendars", "userbackupcontacts", "userbackupmailfolders",
             "userbackupmain", "userbdetails", "userlist", "usermailsettings" };
+        private readonly WebApplicationFactory<Program> _factory;
         private readonly HttpClient _client;
         private readonly IConfiguration _configuration;
 
         public HomeTests(WebApplicationFactory<Program> factory)
         {
+            _factory = factory;
             _client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
             _configuration = factory.Services.GetRequiredService<IConfiguration>();
         }
@@ -142,12 +144,16 @@ namespace CBMain.Tests
         {
             int id = NewAccount(1);
             await RedirectOf($"/Home/Onboard/{id}");
+            // A browser that did not start this onboarding cannot give the account its own tenant.
+            var other = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            var refused = await other.GetAsync($"/Home/ProcessCode?tenant={Guid.NewGuid()}&admin_consent=True&state={id}");
+            Assert.Equal(InvalidToken, refused.Headers.Location.OriginalString);
             string tenant = Guid.NewGuid().ToString();
             Assert.Equal(SetupAddress, await RedirectOf($"/Home/ProcessCode?tenant={tenant}&admin_consent=True&state={id}"));
 
             string db = "db" + id;
             Assert.Equal(new[] { $"{id}|0|{tenant}|1" }, Query(db, "SELECT CONCAT(loginid, '|', usertype, '|', tid, '|', LENGTH(acode) > 0) FROM userbdetails;"));
-            Assert.Equal(new[] { "ada@tenant.example|0", "gus@partner.example|1" },
+            Assert.Equal(new[] { "ada@tenant.example|0", "gus@partner.example|1", "uma@tenant.example|0" },
                 Query(db, "SELECT CONCAT(useremail, '|', type) FROM userlist WHERE loginid=@id ORDER BY useremail;", ("@id", id)));
             Assert.Equal(new[] { "0|1" }, Query(Master, "SELECT CONCAT(redirectflag, '|', authenticated) FROM useraccountos WHERE id=@id;", ("@id", id)));
         }
