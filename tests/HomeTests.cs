@@ -15,6 +15,7 @@ namespace CBMain.Tests
         private const string InvalidToken = "/Home/Error?RequestId=Error%3A%20Invalid%20Token";
         private static readonly string[] TenantTables = { "userbackupcalendars", "userbackupcontacts", "userbackupmailfolders",
             "userbackupmain", "userbdetails", "userlist", "usermailsettings" };
+        private static readonly WebApplicationFactoryClientOptions NoRedirects = new() { AllowAutoRedirect = false };
         private readonly WebApplicationFactory<Program> _factory;
         private readonly HttpClient _client;
         private readonly IConfiguration _configuration;
@@ -22,7 +23,7 @@ namespace CBMain.Tests
         public HomeTests(WebApplicationFactory<Program> factory)
         {
             _factory = factory;
-            _client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            _client = factory.CreateClient(NoRedirects);
             _configuration = factory.Services.GetRequiredService<IConfiguration>();
         }
 
@@ -60,9 +61,9 @@ namespace CBMain.Tests
         private List<string> Tables(string database) =>
             Query(Master, "SELECT table_name FROM information_schema.tables WHERE table_schema=@db ORDER BY table_name;", ("@db", database));
 
-        private async Task<string> RedirectOf(string url)
+        private async Task<string> RedirectOf(string url, HttpClient client = null)
         {
-            var response = await _client.GetAsync(url);
+            var response = await (client ?? _client).GetAsync(url);
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
             return response.Headers.Location.OriginalString;
         }
@@ -145,9 +146,7 @@ namespace CBMain.Tests
             int id = NewAccount(1);
             await RedirectOf($"/Home/Onboard/{id}");
             // A browser that did not start this onboarding cannot give the account its own tenant.
-            var other = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var refused = await other.GetAsync($"/Home/ProcessCode?tenant={Guid.NewGuid()}&admin_consent=True&state={id}");
-            Assert.Equal(InvalidToken, refused.Headers.Location.OriginalString);
+            Assert.Equal(InvalidToken, await RedirectOf($"/Home/ProcessCode?tenant={Guid.NewGuid()}&admin_consent=True&state={id}", _factory.CreateClient(NoRedirects)));
             string tenant = Guid.NewGuid().ToString();
             Assert.Equal(SetupAddress, await RedirectOf($"/Home/ProcessCode?tenant={tenant}&admin_consent=True&state={id}"));
 
