@@ -41,9 +41,7 @@ namespace CBMain.Controllers
         {
 
             WriteLog("2CBMain 1: id: " + id.ToString());
-            bool flag = false;
-            flag = CheckCallerDualDB(id);
-            if (flag)
+            if (CheckCallerDualDB(id))
             {
                 WriteLog("CBMain 7:");
                 UserType = 0;
@@ -210,9 +208,7 @@ namespace CBMain.Controllers
                 AuthenticationResult result = await confidentialClientApplication
                 .AcquireTokenForClient(scopes)
                 .ExecuteAsync();
-                AuthenticationResult txtresult = result;
-                string txtAccessToken = result.AccessToken;
-                AC = txtAccessToken;
+                AC = result.AccessToken;
 
                 if (!InsertRowInUserBDetails(_configuration["DB:RemoteServer"], dbName, rootID))
                 {
@@ -250,7 +246,7 @@ namespace CBMain.Controllers
                 int type = 0;
                 try
                 {
-                    MailboxSettings mSettings = await _graphServiceClient.Users[user.Id].MailboxSettings.GetAsync();
+                    await _graphServiceClient.Users[user.Id].MailboxSettings.GetAsync();
                     if (user.UserType == "Member")
                     {
                         type = 0;
@@ -330,7 +326,6 @@ namespace CBMain.Controllers
                         cmd.Dispose();
                     }
                     catch { }
-                    cmd.Dispose();
 
                 }
                 catch (Exception ex)
@@ -421,7 +416,7 @@ namespace CBMain.Controllers
                 }
                 catch (Exception ex)
                 {
-                    WriteLog("CBMain 2: ex: " + ex.Message.ToString());
+                    WriteLog("CBMain 2: ex: " + ex.Message);
                     retVal = false;
                 }
                 try
@@ -469,7 +464,7 @@ namespace CBMain.Controllers
                 }
                 catch (Exception ex)
                 {
-                    WriteLog("CBMain3: ex: " + ex.Message.ToString());
+                    WriteLog("CBMain3: ex: " + ex.Message);
                     retVal = false;
                 }
 
@@ -509,7 +504,7 @@ namespace CBMain.Controllers
                 }
                 catch (Exception ex)
                 {
-                    WriteLog("CDBDDB2: ex: " + ex.Message.ToString());
+                    WriteLog("CDBDDB2: ex: " + ex.Message);
                 }
                 try
                 {
@@ -557,7 +552,7 @@ namespace CBMain.Controllers
                 }
                 catch (Exception ex)
                 {
-                    WriteLog("CUDDB2: ex: " + ex.Message.ToString());
+                    WriteLog("CUDDB2: ex: " + ex.Message);
                 }
                 try
                 {
@@ -907,7 +902,7 @@ namespace CBMain.Controllers
                 }
                 catch (Exception ex)
                 {
-                    WriteLog("CBMain3: ex: " + ex.Message.ToString());
+                    WriteLog("CBMain3: ex: " + ex.Message);
                     retVal = false;
                 }
 
@@ -1284,7 +1279,7 @@ namespace CBMain.Controllers
             try
             {
                 FileStream objFilestream = new FileStream(logFile, FileMode.Append, FileAccess.Write);
-                StreamWriter objStreamWriter = new StreamWriter((Stream)objFilestream);
+                StreamWriter objStreamWriter = new StreamWriter(objFilestream);
                 objStreamWriter.WriteLine(DateTime.Now.ToString() + " " + strMessage);
                 objStreamWriter.Close();
                 objFilestream.Close();
@@ -1316,8 +1311,8 @@ namespace CBMain.Controllers
                     using (MySqlCommand cmd = new MySqlCommand(sql, tranLogConnection, transaction))
                     {
                         cmd.Parameters.AddWithValue("@id", LoginId);
-                        cmd.Parameters.AddWithValue("@one", (int)0);
-                        cmd.Parameters.AddWithValue("@two", (int)1);
+                        cmd.Parameters.AddWithValue("@one", 0);
+                        cmd.Parameters.AddWithValue("@two", 1);
 
                         int rowsAffected = cmd.ExecuteNonQuery();
 
@@ -1344,7 +1339,7 @@ namespace CBMain.Controllers
                 }
                 catch (Exception ex)
                 {
-                    WriteLog("UMT1: ex: " + ex.Message.ToString());
+                    WriteLog("UMT1: ex: " + ex.Message);
                     retVal = false;
 
                 }
