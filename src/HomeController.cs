@@ -18,8 +18,8 @@ namespace CBMain.Controllers
         private readonly IConfiguration _configuration;
         public int rootID;
         public string dbName = string.Empty;
-        public string AC = string.Empty;
-        public string TID = string.Empty;
+        public string accessCode = string.Empty;
+        public string tenantId = string.Empty;
         public HomeController(ILogger<HomeController> logger, IConfiguration configuration)
         {
             _logger = logger;
@@ -32,8 +32,8 @@ namespace CBMain.Controllers
         [HttpGet]
         public IActionResult Index(int id)
         {
-            Token tokn = new Token(id);
-            return View(tokn);
+            Token token = new Token(id);
+            return View(token);
         }
 
         [HttpGet]
@@ -167,9 +167,9 @@ namespace CBMain.Controllers
             }
 
             WriteLog("CBMain 17:");
-            TID = tenant;
+            tenantId = tenant;
             await GetAccessToken(tenant);
-            if (AC == string.Empty)
+            if (accessCode == string.Empty)
             {
                 var errorViewModel = new ErrorViewModel { RequestId = "Error: Failed to get and store the access token" };
                 return RedirectToAction("Error", "Home", errorViewModel);
@@ -182,7 +182,7 @@ namespace CBMain.Controllers
                 UserType = UserType,
                 DbName = dbName,
                 TenantId = tenant,
-                AccessCode = AC
+                AccessCode = accessCode
 
             };
 
@@ -208,11 +208,11 @@ namespace CBMain.Controllers
                 AuthenticationResult result = await confidentialClientApplication
                 .AcquireTokenForClient(scopes)
                 .ExecuteAsync();
-                AC = result.AccessToken;
+                accessCode = result.AccessToken;
 
                 if (!InsertRowInUserBDetails(_configuration["DB:RemoteServer"], dbName, rootID))
                 {
-                    AC = string.Empty; // not stored: ProcessCode stops as when no token is got
+                    accessCode = string.Empty; // not stored: ProcessCode stops as when no token is got
                 }
             }
             catch (Exception ex) { 
@@ -224,8 +224,8 @@ namespace CBMain.Controllers
         public async Task<bool> CreateGraphService(AuthTenant authTenant)
         {
             CustomTokenCredential customTokenCredential = new CustomTokenCredential(authTenant.AccessCode);
-            GraphServiceClient _graphServiceClient = new GraphServiceClient(customTokenCredential, null, _configuration["Graph:BaseUrl"]);
-            var result = await _graphServiceClient.Users.GetAsync((config) =>
+            GraphServiceClient graphServiceClient = new GraphServiceClient(customTokenCredential, null, _configuration["Graph:BaseUrl"]);
+            var result = await graphServiceClient.Users.GetAsync((config) =>
             {
                 config.QueryParameters.Top = 100;
                 config.QueryParameters.Select = new[] { "id", "displayName", "mail", "usertype", "userPrincipalName", "accountEnabled" };
@@ -234,7 +234,7 @@ namespace CBMain.Controllers
             List<User> users = new List<User>(result.Value);
             while (result.OdataNextLink != null)
             {
-                result = await _graphServiceClient.Users.WithUrl(result.OdataNextLink).GetAsync();
+                result = await graphServiceClient.Users.WithUrl(result.OdataNextLink).GetAsync();
                 users.AddRange(result.Value);
             }
 
@@ -246,7 +246,7 @@ namespace CBMain.Controllers
                 int type = 0;
                 try
                 {
-                    await _graphServiceClient.Users[user.Id].MailboxSettings.GetAsync();
+                    await graphServiceClient.Users[user.Id].MailboxSettings.GetAsync();
                     if (user.UserType == "Member")
                     {
                         type = 0;
@@ -305,9 +305,9 @@ namespace CBMain.Controllers
                     cmd.Parameters.AddWithValue("@type", UserType);
                     if (UserType == 0)
                     {
-                        cmd.Parameters.AddWithValue("@tid", TID);
+                        cmd.Parameters.AddWithValue("@tid", tenantId);
                     }
-                    cmd.Parameters.AddWithValue("@ac", AC);
+                    cmd.Parameters.AddWithValue("@ac", accessCode);
                     DateTime curTime = DateTime.Now;
                     cmd.Parameters.AddWithValue("@date", curTime);
 
@@ -347,12 +347,12 @@ namespace CBMain.Controllers
         public bool InsertRowInUserList(string connectionString, List<UserDetails> userList, int LoginId)
         {
             bool retVal = false;
-            using (MySqlConnection tranLogConnection = new MySqlConnection(connectionString))
+            using (MySqlConnection connection = new MySqlConnection(connectionString))
             {
-                tranLogConnection.Open();
-                using (MySqlTransaction transaction = tranLogConnection.BeginTransaction())
+                connection.Open();
+                using (MySqlTransaction transaction = connection.BeginTransaction())
                 {
-                    using (MySqlCommand cmd = tranLogConnection.CreateCommand())
+                    using (MySqlCommand cmd = connection.CreateCommand())
                     {
                         cmd.Transaction = transaction;
                         cmd.CommandText = "INSERT INTO userlist (loginid, userid, useremail, name, type, active, selected, dateupdated) " +
@@ -370,14 +370,14 @@ namespace CBMain.Controllers
                         DateTime currentSystemDateTime = DateTime.Now;
                         try
                         {
-                            foreach (var userlist in userList)
+                            foreach (var user in userList)
                             {
 
                                 cmd.Parameters["@loginid"].Value = LoginId;
-                                cmd.Parameters["@userid"].Value = userlist.Id;
-                                cmd.Parameters["@uemail"].Value = userlist.Email;
-                                cmd.Parameters["@name"].Value = userlist.Name;
-                                cmd.Parameters["@type"].Value = userlist.Type;
+                                cmd.Parameters["@userid"].Value = user.Id;
+                                cmd.Parameters["@uemail"].Value = user.Email;
+                                cmd.Parameters["@name"].Value = user.Name;
+                                cmd.Parameters["@type"].Value = user.Type;
                                 cmd.Parameters["@active"].Value = true;
                                 cmd.Parameters["@selected"].Value = false;
                                 cmd.Parameters["@udate"].Value = currentSystemDateTime;
@@ -395,7 +395,7 @@ namespace CBMain.Controllers
                 }
                 try
                 {
-                    tranLogConnection.Close();
+                    connection.Close();
                 }
                 catch { }
             }
@@ -1300,15 +1300,15 @@ namespace CBMain.Controllers
         {
             bool retVal = false;
 
-            string tranLogConnectionString = $"Server={_configuration["DB:RemoteServer"]};Port={_configuration["DB:Port"]};Database={_configuration["DB:RemoteRootDatabase"]};Uid={_configuration["DB:RemoteRootUser"]};Pwd={_configuration["DB:RemoteRootPassword"]};";
-            using (MySqlConnection tranLogConnection = new MySqlConnection(tranLogConnectionString))
+            string connectionString = $"Server={_configuration["DB:RemoteServer"]};Port={_configuration["DB:Port"]};Database={_configuration["DB:RemoteRootDatabase"]};Uid={_configuration["DB:RemoteRootUser"]};Pwd={_configuration["DB:RemoteRootPassword"]};";
+            using (MySqlConnection connection = new MySqlConnection(connectionString))
             {
-                tranLogConnection.Open();
-                MySqlTransaction transaction = tranLogConnection.BeginTransaction();
+                connection.Open();
+                MySqlTransaction transaction = connection.BeginTransaction();
                 try
                 {
                     string sql = "UPDATE useraccountos SET redirectflag=@one, authenticated=@two WHERE id=@id;";
-                    using (MySqlCommand cmd = new MySqlCommand(sql, tranLogConnection, transaction))
+                    using (MySqlCommand cmd = new MySqlCommand(sql, connection, transaction))
                     {
                         cmd.Parameters.AddWithValue("@id", LoginId);
                         cmd.Parameters.AddWithValue("@one", 0);
@@ -1346,7 +1346,7 @@ namespace CBMain.Controllers
 
                 try
                 {
-                    tranLogConnection.Close();
+                    connection.Close();
                 }
                 catch { }
                 return retVal;
